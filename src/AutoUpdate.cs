@@ -244,7 +244,7 @@ namespace ObriVex.UpdateClient
             {
                 if (!f.Contains("ObriVex.UpdateClient"))
                 {
-                    name = f.Replace(".\\", "").Replace(".exe", "");
+                    name = Path.GetFileNameWithoutExtension(f);
                     break;
                 }
             }
@@ -369,8 +369,7 @@ namespace ObriVex.UpdateClient
                 {
                     if (item.Contains("ObriVex.UpdateClient.exe"))
                         continue;
-                    var tmp = item.Split('\\');
-                    var name = tmp[tmp.Length - 1];
+                    var name = Path.GetFileName(item);
                     if (!remoteFiles.Contains(name))
                     {
                         Log(item + " 服务器不存在,删除");
@@ -409,8 +408,8 @@ namespace ObriVex.UpdateClient
 
                 if (System.IO.File.Exists("ObriVex.UpdateClient.exe.tmp"))
                 {
-                    System.IO.File.SetAttributes("ObriVex.updateClient.exe.tmp", FileAttributes.Normal);
-                    File.Delete("ObriVex.updateClient.exe.tmp");
+                    System.IO.File.SetAttributes("ObriVex.UpdateClient.exe.tmp", FileAttributes.Normal);
+                    File.Delete("ObriVex.UpdateClient.exe.tmp");
                 }
             }
             catch (Exception ex)
@@ -439,7 +438,7 @@ namespace ObriVex.UpdateClient
                 string[] files = Directory.GetFiles("tmpupdate");
                 foreach (string item in files)
                 {
-                    string cItem = item.Replace("tmpupdate\\", "");
+                    string cItem = Path.GetFileName(item);
                     if (File.Exists(cItem))
                         File.Move(cItem, cItem + ".bak");
                     File.Move(item, cItem);
