@@ -134,6 +134,17 @@ namespace ObriVex.UpdateClient.Tests
         }
 
         [Fact]
+        public void ClearBakFileRemovesTheUpdaterLeftBySelfUpdate()
+        {
+            Folder("selfupdate");
+            File.WriteAllText("ObriVex.UpdateClient.exe.tmp", "");
+
+            new AutoUpdate().ClearBakFile();
+
+            Assert.False(File.Exists("ObriVex.UpdateClient.exe.tmp"));
+        }
+
+        [Fact]
         public void TargetIsTheExeBesideTheUpdater()
         {
             Folder("target");
