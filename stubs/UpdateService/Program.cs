@@ -3,6 +3,7 @@
 // 授权（Authorize2、Authorize2ByXP）一律拒绝，返回空内容。
 // 用法：mono UpdateService.exe <发布目录> [前缀，默认 http://127.0.0.1:8129/UpdateService.svc/]
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -51,7 +52,7 @@ namespace UpdateService
             }
         }
 
-        private static byte[] Release(string folder, string operation, System.Collections.Generic.Dictionary<string, string> form)
+        private static byte[] Release(string folder, string operation, Dictionary<string, string> form)
         {
             if (!Directory.Exists(folder))
             {
