@@ -297,6 +297,7 @@ namespace ObriVex.UpdateClient
                 }
                 Log("计算本地需要更新的文件");
                 string filelist = GetNeedUpdateFileList(xml);
+                if (filelist == null) return;
                 if (filelist.Equals(""))
                 {
                     Log("本地文件和服务器上的一致或修改时间大于服务器上的，不需要更新");
@@ -325,15 +326,20 @@ namespace ObriVex.UpdateClient
                 string targetFile = BackupLocalFile(filelist);
 
                 Log("开始更新文件...");
-                if (!UpdateFile("update.zip"))
+                var updated = UpdateFile("update.zip");
+                if (!updated)
                 {
                     Log("更新失败，恢复本地备份文件");
-                    RenewBackupFile(targetFile);
+                    if (!RenewBackupFile(targetFile))
+                    {
+                        Log("恢复失败，保留备份文件 " + targetFile);
+                        return;
+                    }
                 }
                 File.Delete(targetFile);
                 File.Delete("update.zip");
 
-                Log("更新成功。当前版本是 " + Version());
+                Log((updated ? "更新成功。" : "已恢复本地备份文件。") + "当前版本是 " + Version());
             }
             catch (Exception ex)
             {
@@ -422,10 +428,11 @@ namespace ObriVex.UpdateClient
         {
             try
             {
-                ZipFile zip = ZipFile.Read(filename);
-
-                Directory.CreateDirectory("tmpupdate");
-                zip.ExtractAll("tmpupdate", ExtractExistingFileAction.OverwriteSilently);
+                using (ZipFile zip = ZipFile.Read(filename))
+                {
+                    Directory.CreateDirectory("tmpupdate");
+                    zip.ExtractAll("tmpupdate", ExtractExistingFileAction.OverwriteSilently);
+                }
 
                 // 先把自己改名
                 var updateClient = Path.Combine("tmpupdate", "ObriVex.UpdateClient.exe");
@@ -446,7 +453,6 @@ namespace ObriVex.UpdateClient
                 }
                 System.IO.Directory.Delete("tmpupdate", true);
 
-                zip.Dispose();
                 return true;
             }
             catch (Exception ex)
